@@ -1,0 +1,136 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A janela real, mostrada sob o Xvfb e clicada pelos seus próprios handlers de mouse.
+public class UninstallerFormTests
+{
+    static UninstallerFormTests()
+    {
+        // o feedback vai para esta máquina, a uma porta que recusa a conexão
+        Environment.SetEnvironmentVariable("SELNETIA_FEEDBACK_URL", "http://127.0.0.1:9/");
+    }
+
+    static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+
+    // pontos dos botões e das linhas (janela de 480, rodapé a 60 px da borda de baixo)
+    const int Row0 = 178, Footer = 378, CompactFooter = 198;
+
+    static UninstallerForm Open(string dir, bool selfDelete = false)
+    {
+        var f = new UninstallerForm(dir, selfDelete);
+        f.Show();
+        Application.DoEvents();
+        return f;
+    }
+
+    static void Mouse(Form f, string handler, int x, int y)
+    {
+        typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(f, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        Application.DoEvents();
+    }
+
+    static void Click(Form f, int x, int y)
+    {
+        Mouse(f, "OnMouseMove", x, y);
+        Mouse(f, "OnMouseDown", x, y);
+    }
+
+    static object Get(Form f, string field)
+    {
+        for (var t = f.GetType(); ; t = t.BaseType)
+        {
+            var fi = t.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            if (fi != null) return fi.GetValue(f);
+        }
+    }
+
+    static void Until(Func<bool> done)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done() && sw.Elapsed.TotalSeconds < 20) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(done());
+    }
+
+    static string NewDir()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "selnetia-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    static void Executable(string path, string text)
+    {
+        File.WriteAllText(path, text);
+        Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+    }
+
+    static string Uninstaller(string dir) { return Path.Combine(dir, "Uninstall SelneTia.exe"); }
+
+    static void StartUninstall(Form f, int row)
+    {
+        Click(f, 100, Row0 + 36 * row);
+        Click(f, 380, Footer);
+    }
+
+    [Fact]
+    public void StartsOnTheSurveyWithDesinstalarDisabled()
+    {
+        using (var f = Open(NewDir()))
+        {
+            Assert.Equal("Desinstalar o SelneTia", f.Text);
+            Click(f, 380, Footer);
+            Assert.Equal(Screen.Survey, Get(f, "screen"));
+            Assert.Null(Get(f, "hover"));
+        }
+    }
+
+    [Fact]
+    public void ReasonClickMarksOnlyThatRowAndEnablesDesinstalar()
+    {
+        using (var f = Open(NewDir()))
+        {
+            Mouse(f, "OnMouseMove", 100, Row0 + 72);
+            Assert.Equal("r2", Get(f, "hover"));
+            Click(f, 100, Row0);
+            Click(f, 100, Row0 + 72);
+            Assert.Equal(2, Get(f, "reason"));
+            Mouse(f, "OnMouseMove", 380, Footer);
+            Assert.Equal("uninstall", Get(f, "hover"));
+        }
+    }
+
+    [Fact]
+    public void CancelarClosesTheWindow()
+    {
+        var f = Open(NewDir());
+        Click(f, 250, Footer);
+        Assert.True(f.IsDisposed);
+    }
+
+    [Fact]
+    public void RunningAppAsksToCloseItThenGoesOn()
+    {
+        string dir = NewDir(), app = Path.Combine(dir, "SelneTia");
+        File.Copy("/bin/sleep", app);
+        using (var proc = Process.Start(app, "60"))
+        using (var f = Open(dir))
+        {
+            StartUninstall(f, 0);
+            Assert.Equal(Screen.AppRunning, Get(f, "screen"));
+            Click(f, 180, CompactFooter);
+            Assert.Equal(Screen.Survey, Get(f, "screen"));
+            Click(f, 380, Footer);
+            Click(f, 340, CompactFooter);
+            Assert.True(proc.HasExited);
+            Until(() => Screen.Error.Equals(Get(f, "screen")));
+        }
+    }
+}
