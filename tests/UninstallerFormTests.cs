@@ -133,4 +133,45 @@ public class UninstallerFormTests
             Until(() => Screen.Error.Equals(Get(f, "screen")));
         }
     }
+
+    [Fact]
+    public void UninstallFollowsTheBarToDoneAndRemovesTheFolder()
+    {
+        string dir = NewDir();
+        for (int i = 0; i < 12; i++)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "res" + i % 3));
+            File.WriteAllBytes(Path.Combine(dir, "res" + i % 3, i + ".bin"), new byte[100000]);
+        }
+        Executable(Uninstaller(dir), File.ReadAllText(Path.Combine(Stubs, "uninstaller.sh")));
+        using (var f = Open(dir))
+        {
+            StartUninstall(f, 0);
+            Assert.Equal(Screen.Uninstalling, Get(f, "screen"));
+            f.Close();
+            Assert.False(f.IsDisposed);
+            Until(() => Screen.Done.Equals(Get(f, "screen")));
+            Assert.True((bool)Get(f, "deleting"));
+            Assert.False(Directory.Exists(dir));
+        }
+    }
+
+    [Theory]
+    [InlineData(false, "O SelneTia não foi encontrado neste computador.")]
+    [InlineData(true, "O desinstalador terminou com erro (código 3).")]
+    public void FailedUninstallEndsOnTheErrorScreen(bool failingUninstaller, string message)
+    {
+        string dir = Path.Combine(NewDir(), "selnetia");
+        if (failingUninstaller)
+        {
+            Directory.CreateDirectory(dir);
+            Executable(Uninstaller(dir), "#!/bin/sh\nexit 3\n");
+        }
+        using (var f = Open(dir))
+        {
+            StartUninstall(f, 0);
+            Until(() => Screen.Error.Equals(Get(f, "screen")));
+            Assert.Equal(message, Get(f, "errorMessage"));
+        }
+    }
 }
