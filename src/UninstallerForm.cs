@@ -317,7 +317,7 @@ internal sealed class UninstallerForm : BrandForm
     // feedback de desinstalação: envio best-effort, em segundo plano, sem esperar resposta
     static void SendFeedback(string reasonId)
     {
-        string url = BuildInfo.FeedbackUrl;
+        string url = Environment.GetEnvironmentVariable("SELNETIA_FEEDBACK_URL") ?? BuildInfo.FeedbackUrl;
         if (string.IsNullOrEmpty(url)) return;
         var th = new Thread(() =>
         {

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -14,8 +16,10 @@ public class UninstallerFormTests
     static UninstallerFormTests()
     {
         // o feedback vai para esta máquina, a uma porta que recusa a conexão
-        Environment.SetEnvironmentVariable("SELNETIA_FEEDBACK_URL", "http://127.0.0.1:9/");
+        Feedback("http://127.0.0.1:9/");
     }
+
+    static void Feedback(string url) { Environment.SetEnvironmentVariable("SELNETIA_FEEDBACK_URL", url); }
 
     static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
 
@@ -172,6 +176,37 @@ public class UninstallerFormTests
             StartUninstall(f, 0);
             Until(() => Screen.Error.Equals(Get(f, "screen")));
             Assert.Equal(message, Get(f, "errorMessage"));
+        }
+    }
+
+    [Fact]
+    public void UninstallPostsTheChosenReasonToTheFeedbackUrl()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        var server = new HttpListener();
+        server.Prefixes.Add(url);
+        server.Start();
+        Feedback(url + "api/desinstalacao");
+        try
+        {
+            var post = server.GetContextAsync();
+            using (var f = Open(Path.Combine(NewDir(), "selnetia")))
+            {
+                StartUninstall(f, 1);
+                Until(() => post.IsCompleted && Screen.Error.Equals(Get(f, "screen")));
+            }
+            Assert.Equal("POST /api/desinstalacao", post.Result.Request.HttpMethod + " " + post.Result.Request.Url.AbsolutePath);
+            Assert.Equal("{\"motivo\":\"problemas\",\"versao\":\"1.7.24\",\"arquitetura\":\"x64\"}",
+                new StreamReader(post.Result.Request.InputStream).ReadToEnd());
+            post.Result.Response.Close();
+        }
+        finally
+        {
+            Feedback("http://127.0.0.1:9/");
+            server.Close();
         }
     }
 }
