@@ -209,4 +209,18 @@ public class UninstallerFormTests
             server.Close();
         }
     }
+
+    [Fact]
+    public void SelfDeletingCopyStartsTheCleanupScriptOnClose()
+    {
+        string tmp = Path.GetTempPath(), log = Path.Combine(tmp, "powershell.log");
+        File.Delete(log);
+        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Open(NewDir(), true).Close();
+        Until(() => File.Exists(log) && File.ReadAllText(log).Contains("SelneTia-Installer-Fonts"));
+        string script = File.ReadAllText(log);
+        Assert.Contains("Wait-Process -Id " + Process.GetCurrentProcess().Id + " ", script);
+        Assert.Contains("'" + Path.Combine(tmp, "SelneTia-Desinstalar-*.exe") + "'", script);
+        Assert.Contains("'" + Path.Combine(tmp, "SelneTia-Installer-Fonts") + "'", script);
+    }
 }
