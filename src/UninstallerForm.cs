@@ -255,7 +255,6 @@ internal sealed class UninstallerForm : BrandForm
             };
             using (var proc = Process.Start(psi))
             {
-                Action changeToDeleting = null;
                 // The 150 ms wait is also the interval at which the folder size is polled.
                 while (!proc.WaitForExit(150))
                 {
@@ -269,13 +268,9 @@ internal sealed class UninstallerForm : BrandForm
                         // until the uninstaller exits.
                         double p = 1.0 - (double)remaining / total;
                         // The label changes to "Desinstalando…" only after more than 1% of the
-                        // bytes are gone. The delegate is created once and reused on every poll.
+                        // bytes are gone.
                         if (!deleting && p > 0.01)
-                        {
-                            if (changeToDeleting == null)
-                                changeToDeleting = delegate { deleting = true; Invalidate(); };
-                            BeginInvoke((Action)changeToDeleting);
-                        }
+                            BeginInvoke((Action)(() => { deleting = true; Invalidate(); }));
                         SetPercent(Math.Min(99, 100 * p));
                     }
                 }
