@@ -209,8 +209,7 @@ internal sealed class UninstallerForm : BrandForm
         percent = 0;
         deleting = false;
         Go(Screen.Uninstalling);
-        var th = new Thread(UninstallWorker) { IsBackground = true };
-        th.Start();
+        new Thread(UninstallWorker) { IsBackground = true }.Start();
     }
 
     void SetPercent(double p)
@@ -314,7 +313,7 @@ internal sealed class UninstallerForm : BrandForm
     {
         string url = Environment.GetEnvironmentVariable("SELNETIA_FEEDBACK_URL") ?? BuildInfo.FeedbackUrl;
         if (string.IsNullOrEmpty(url)) return;
-        var th = new Thread(() =>
+        new Thread(() =>
         {
             try
             {
@@ -333,7 +332,6 @@ internal sealed class UninstallerForm : BrandForm
                 using (req.GetResponse()) { }
             }
             catch { }
-        }) { IsBackground = false };
-        th.Start();
+        }) { IsBackground = false }.Start();
     }
 }
